@@ -419,7 +419,7 @@ namespace Celeste.Mod.DiamondBerry.Entities
             // hook into strawberry collection call - so we can adjust the collect rate
             // mark found strawberries as collected
             cursor.TryGotoNext(instruction => instruction.MatchCallOrCallvirt<Strawberry>("OnCollect"));
-            // Moves back to the load just before the first OnCollect and raises the flag there;
+            // Moves back to the load just before the first OnCollect and clears the flag there;
             // CheckAndLogDiamondBerry afterwards only ORs into it.
             cursor.TryGotoPrev(instruction => instruction.MatchLdloc3());
             cursor.EmitDelegate(ResetFoundDiamondBerry);
@@ -438,7 +438,7 @@ namespace Celeste.Mod.DiamondBerry.Entities
 
         private static void ResetFoundDiamondBerry()
         {
-            foundDiamondBerry = true;
+            foundDiamondBerry = false;
         }
 
         private static void CheckAndLogDiamondBerry(Strawberry strawberry)
