@@ -33,7 +33,6 @@ namespace Monocle
     {
         public EntityList Entities = new();
         public Tracker Tracker;
-        public float TimeActive;
 
         public Scene() => Tracker = new Tracker(this);
 
@@ -53,7 +52,6 @@ namespace Monocle
 
         public virtual void Update()
         {
-            TimeActive += Engine.DeltaTime;
             foreach (Entity entity in Entities.entities.ToArray())
             {
                 if (entity.Scene == this && entity.Active)
@@ -200,7 +198,6 @@ namespace Monocle
 
     public class Shaker : Component
     {
-        static readonly Random random = new();
         public Vector2 Value;
         float timer;
         bool removeOnFinish;
@@ -216,7 +213,7 @@ namespace Monocle
         public override void Update()
         {
             timer -= Engine.DeltaTime;
-            Value = timer > 0f ? new Vector2(random.Next(2) * 2 - 1, random.Next(2) * 2 - 1) : Vector2.Zero;
+            Value = timer > 0f ? new Vector2(Random.Shared.Next(2) * 2 - 1, Random.Shared.Next(2) * 2 - 1) : Vector2.Zero;
             if (timer <= 0f && removeOnFinish)
             {
                 RemoveSelf();
@@ -271,7 +268,7 @@ namespace Monocle
         }
 
         public override void Render() =>
-            new MTexture($"Gameplay:{definition.Attribute("path")?.Value}{animation.Attribute("path")?.Value}00").Draw(RenderPosition);
+            global::Celeste.GFX.Game[$"{definition.Attribute("path")?.Value}{animation.Attribute("path")?.Value}00"].Draw(RenderPosition);
     }
 
     public class SpriteBank
