@@ -41,8 +41,8 @@ static class Host
         return save;
     }
 
-    /// <summary>In this process, on a save where the heart map was completed: the player touches every berry, then the heart.</summary>
-    public static Level PlayHeartRoom(DiamondBerryModule module)
+    /// <summary>In this process, on a save where the heart map was completed: the player, carrying any berry given, touches every berry, then the heart.</summary>
+    public static Level PlayHeartRoom(DiamondBerryModule module, OtherModBerry carried = null)
     {
         Everest.Register(module);
         SaveData.Instance = new SaveData();
@@ -52,8 +52,23 @@ static class Host
         Engine.Scene = level;
         level.LoadLevel(map.Levels[0]);
         Player player = level.Tracker.GetEntity<Player>();
+        if (carried != null)
+        {
+            level.Add(carried);
+            player.Leader.GainFollower(carried.Follower);
+        }
         level.Entities.entities.OfType<Strawberry>().ToList().ForEach(berry => berry.OnPlayer(player));
         level.Entities.entities.OfType<HeartGem>().Single().OnPlayer(player);
         return level;
     }
+}
+
+/// <summary>A berry of another mod: a berry through the interface alone, not a Strawberry.</summary>
+class OtherModBerry : Entity, IStrawberry
+{
+    public Follower Follower = new();
+
+    public OtherModBerry() => Add(Follower);
+
+    public void OnCollect() { }
 }

@@ -45,6 +45,11 @@ public class JobTests
 
         string output = Host.Run("Diamond", save, 1, 2, 4, 5);
         Assert.True(output.IndexOf("DiamondBerry a:4 collected") > output.IndexOf("level completed"));
+
+        DiamondBerryModule module = new();
+        string carrying = Host.Capture(() => Host.PlayHeartRoom(module, new OtherModBerry()));
+        Everest.Unregister(module);
+        Assert.Contains("DiamondBerry a:6 collected", carrying);
     }
 
     [Fact]

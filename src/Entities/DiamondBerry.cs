@@ -274,7 +274,7 @@ namespace Celeste.Mod.DiamondBerry.Entities
             {
                 foreach (Follower follower in player.Leader.Followers)
                 {
-                    if (follower.Entity is IStrawberry)
+                    if (follower.Entity is Strawberry)
                     {
                         followingBerries.Add(follower.Entity as Strawberry);
                     }
