@@ -183,11 +183,11 @@ namespace Celeste.Mod.DiamondBerry.Entities
             Golden = true;
             base.Added(scene);
 
-            Level xScene = scene as Level;
+            Level level = scene as Level;
 
             // The berry only exists once this chapter side has been completed. This assumes the
             // scene is a Level; any other scene would throw.
-            if (!SaveData.Instance.Areas_Safe[xScene.Session.Area.ID].Modes[(int)xScene.Session.Area.Mode].Completed)
+            if (!SaveData.Instance.Areas_Safe[level.Session.Area.ID].Modes[(int)level.Session.Area.Mode].Completed)
             {
                 scene.Remove(this);
                 Visible = false;
@@ -510,7 +510,7 @@ namespace Celeste.Mod.DiamondBerry.Entities
                 DiamondBerryModule.SaveData.DiamondBerryCountNew = new();
             }
 
-            return DiamondBerryModule.SaveData.DiamondBerryCountNew.TryGetValue(curArea.SID, out DiamondBerryModuleSaveData.BerryCount xValue) && xValue.count > 0;
+            return DiamondBerryModule.SaveData.DiamondBerryCountNew.TryGetValue(curArea.SID, out DiamondBerryModuleSaveData.BerryCount berryCount) && berryCount.count > 0;
         }
 
         private static string ReplaceGoldenCardTop(string str)
@@ -519,9 +519,9 @@ namespace Celeste.Mod.DiamondBerry.Entities
 
             // The card style follows the style stored with the collection; a missing or foreign
             // type falls back to the sleek card.
-            if (DiamondBerryObtained() && DiamondBerryModule.SaveData.DiamondBerryCountNew.TryGetValue(curArea.SID, out DiamondBerryModuleSaveData.BerryCount xValue))
+            if (DiamondBerryObtained() && DiamondBerryModule.SaveData.DiamondBerryCountNew.TryGetValue(curArea.SID, out DiamondBerryModuleSaveData.BerryCount berryCount))
             {
-                return xValue.type == SpriteStyle.Zalvino.ToString() ? diamondCardTopFilePathVanilla : diamondCardTopFilePathSleek;
+                return berryCount.type == SpriteStyle.Zalvino.ToString() ? diamondCardTopFilePathVanilla : diamondCardTopFilePathSleek;
             }
             else if (!DiamondBerryObtained())
             {
@@ -535,9 +535,9 @@ namespace Celeste.Mod.DiamondBerry.Entities
         {
             var curArea = SaveData.Instance.LastArea_Safe;
 
-            if (DiamondBerryObtained() && DiamondBerryModule.SaveData.DiamondBerryCountNew.TryGetValue(curArea.SID, out DiamondBerryModuleSaveData.BerryCount xValue))
+            if (DiamondBerryObtained() && DiamondBerryModule.SaveData.DiamondBerryCountNew.TryGetValue(curArea.SID, out DiamondBerryModuleSaveData.BerryCount berryCount))
             {
-                return xValue.type == SpriteStyle.Zalvino.ToString() ? diamondCardFilePathVanilla : diamondCardFilePathSleek;
+                return berryCount.type == SpriteStyle.Zalvino.ToString() ? diamondCardFilePathVanilla : diamondCardFilePathSleek;
             }
 
             return str;
@@ -642,14 +642,14 @@ namespace Celeste.Mod.DiamondBerry.Entities
         {
             // OnCollect can still be reached by other paths, so the all-berries rule is checked
             // again here and collection is skipped when it fails.
-            if (self is DiamondBerry diamondBerry && !HasAllRedBerries())
+            if (self is DiamondBerry && !HasAllRedBerries())
             {
                 return;
             }
 
-            if (self is DiamondBerry xDiamondBerry)
+            if (self is DiamondBerry diamondBerry)
             {
-                RegisterDiamondBerry(xDiamondBerry);
+                RegisterDiamondBerry(diamondBerry);
             }
 
             orig(self);
@@ -725,7 +725,7 @@ namespace Celeste.Mod.DiamondBerry.Entities
 
             cursor.TryGotoNext(MoveType.After, instr => instr.MatchLdstr("event:/game/general/strawberry_get"));
             cursor.TryGotoNext(MoveType.After, instr => instr.MatchPop());
-            var instr = cursor.Next;
+            var afterAudioPlay = cursor.Next;
             // The original string is popped so the delegate runs first; the stock path then loads
             // the string again.
             cursor.TryGotoPrev(MoveType.After, instr => instr.MatchLdstr("event:/game/general/strawberry_get"));
@@ -734,7 +734,7 @@ namespace Celeste.Mod.DiamondBerry.Entities
             cursor.EmitLdarg0();
             cursor.EmitLdfld(collectIndexFieldReference);
             cursor.EmitDelegate(TryPlayDiamondAudio);
-            cursor.EmitBrtrue(instr);
+            cursor.EmitBrtrue(afterAudioPlay);
             cursor.EmitLdstr("event:/game/general/strawberry_get");
         }
 
