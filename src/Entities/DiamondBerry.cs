@@ -99,8 +99,7 @@ namespace Celeste.Mod.DiamondBerry.Entities
             collectAudioPath = data.String(nameof(collectAudioPath), "event:/diamond_berry_normal");
             collectAudio1UpPath = data.String(nameof(collectAudio1UpPath), "event:/diamond_berry_1_up");
 
-            // Only true while the static is still null.
-            if (diamondParticle is not ParticleType)
+            if (diamondParticle == null)
             {
                 diamondParticle = new ParticleType
                 {
@@ -201,7 +200,7 @@ namespace Celeste.Mod.DiamondBerry.Entities
             //Sprites
             switch (spriteStyle)
             {
-                case (SpriteStyle.Zalvino):
+                case SpriteStyle.Zalvino:
                     {
                         if (SaveData.Instance.CheckStrawberry(ID))
                         {
@@ -215,7 +214,7 @@ namespace Celeste.Mod.DiamondBerry.Entities
                         break;
                     }
 
-                case (SpriteStyle.Galvovan):
+                case SpriteStyle.Galvovan:
                     {
                         if (SaveData.Instance.CheckStrawberry(ID))
                         {
@@ -274,9 +273,9 @@ namespace Celeste.Mod.DiamondBerry.Entities
             {
                 foreach (Follower follower in player.Leader.Followers)
                 {
-                    if (follower.Entity is Strawberry)
+                    if (follower.Entity is Strawberry strawberry)
                     {
-                        followingBerries.Add(follower.Entity as Strawberry);
+                        followingBerries.Add(strawberry);
                     }
                 }
             }
@@ -740,16 +739,14 @@ namespace Celeste.Mod.DiamondBerry.Entities
 
         private static bool TryPlayDiamondAudio(Strawberry strawberry, int collectIndex)
         {
-            bool stateChanged = strawberry is DiamondBerry;
-
             if (strawberry is DiamondBerry diamondBerry)
             {
                 // The fifth berry in a chain and later use the 1-up sound, matching the
                 // collectIndex that the base routine tracks.
-                Audio.Play(collectIndex >= 5 ? (diamondBerry).collectAudio1UpPath : (diamondBerry)?.collectAudioPath, strawberry.Position);
+                Audio.Play(collectIndex >= 5 ? diamondBerry.collectAudio1UpPath : diamondBerry.collectAudioPath, strawberry.Position);
             }
 
-            return stateChanged;
+            return strawberry is DiamondBerry;
         }
 
         #endregion
