@@ -408,7 +408,7 @@ namespace Celeste.Mod.DiamondBerry.Entities
 
         /// <summary>
         /// Hooks into the Heart gem collect routine to add a delay for collection speed. Since they don't
-        /// have collection times, I am forced to use ""magic numbers"" to reduce the lerping speeds.
+        /// have collection times, I am forced to use "magic numbers" to reduce the lerping speeds.
         /// </summary>
         /// <param name="il">The il context object for this routine.</param>
         private static void Heartorig_CollectRoutinePatch(ILContext il)
